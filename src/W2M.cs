@@ -225,7 +225,7 @@ namespace HotelSources
                 try
                 {
 
-                    _searchRequest.Request.HotelCity.VeturisHC = HotelId.Split('|')[1].ToString();
+                    _searchRequest.Request.HotelCity.W2MHC = HotelId.Split('|')[1].ToString();
                     pSearchRQ = GetSearchRQ();
                     Audit.SaveXml("W2M/Rooms/RQ_" + traceid, MaskCredentials(pSearchRQ), "");
 
