@@ -68,27 +68,35 @@ namespace HotelSources
                                 var MulticityResponse = new HotelBookingEngine.HotelSearchRS();
                                 MulticityResponse.HotelStays = new List<HotelBookingEngine.HotelStay>();  
                                 MulticityResponse.Filter = response.Filter;
+                                List<string> zoneList = new List<string>();
                                 Parallel.ForEach(pSearchRequest.Request.HotelCity.W2MCode.Split(','), CityCode =>
                                 {
                                     string Request = GetSearchRQ(CityCode);
-                                    if (GetSupplierRS(Request, "availtransactions.asmx", ref searchRS))
+                                    string zoneRS = string.Empty;
+                                    if (GetSupplierRS(Request, "availtransactions.asmx", ref zoneRS))
                                     {
-                                        RequestXml += Request;
-                                        ResponseXml += searchRS;                                         
+                                        lock (zoneList)
+                                        {
+                                            RequestXml += Request;
+                                            ResponseXml += zoneRS;
+                                            zoneList.Add(zoneRS);
+                                        }
                                     }
                                     else
                                     {
                                         Audit.SaveXml("W2M/Search/RQ_" + CityCode + traceid, MaskCredentials(Request), "");
-                                        Audit.SaveXml("W2M/Search/RS_" + CityCode + traceid, searchRS, "");
-                                        Audit.Add(traceid, EventType.Search.ToString(), "supplier interation failed", string.Empty, "W2M", false, MaskCredentials(Request), searchRS, 0, 0);
+                                        Audit.SaveXml("W2M/Search/RS_" + CityCode + traceid, zoneRS, "");
+                                        Audit.Add(traceid, EventType.Search.ToString(), "supplier interation failed", string.Empty, "W2M", false, MaskCredentials(Request), zoneRS, 0, 0);
                                     }
                                 });
+                                GetSearchRS(zoneList, ref MulticityResponse, ref SupplierCount, ref liveCount);
                                 if(MulticityResponse != null && MulticityResponse.HotelStays != null && MulticityResponse.HotelStays.Count > 0 )
                                 {
                                     Audit.SaveXml("W2M/Search/RQ_" + traceid, MaskCredentials("<HotelRequests>" + RequestXml + "</HotelRequests>"), "");
-                                    Audit.SaveXml("W2M/Search/RS_" + traceid, "<HotelResults>" + ResponseXml + "</HotelResults>", "");
+                                    // Wrapped in <HotelRS>, the root that Search_Filter splits the saved chunks by.
+                                    Audit.SaveXml("W2M/Search/RS_" + traceid, "<HotelRS>" + ResponseXml + "</HotelRS>", "");
                                     response.HotelStays = response.HotelStays.Concat(MulticityResponse.HotelStays.ToList()).ToList();
-                                    Audit.Add(traceid, EventType.Search.ToString(), "successfull supplier interation", string.Empty, "W2M", true, MaskCredentials("<HotelRequests>" + RequestXml + "</HotelRequests>"), "<HotelResults>" + ResponseXml + "</HotelResults>", SupplierCount, liveCount);
+                                    Audit.Add(traceid, EventType.Search.ToString(), "successfull supplier interation", string.Empty, "W2M", true, MaskCredentials("<HotelRequests>" + RequestXml + "</HotelRequests>"), "<HotelRS>" + ResponseXml + "</HotelRS>", SupplierCount, liveCount);
                                 }
                             }
                             else
@@ -316,6 +324,8 @@ namespace HotelSources
             searchRQ.Append("<SearchSegmentsHotels>");
             searchRQ.Append("<SearchSegmentHotels Start=\"" + request.StayDateRange.Start.ToString("yyyy-MM-dd") + "\"");
             searchRQ.Append(" End ='" + request.StayDateRange.End.ToString("yyyy-MM-dd") + "'");
+            if (!string.IsNullOrEmpty(CityCode))
+                searchRQ.Append(" DestinationZone='" + EscapeXml(CityCode) + "'");
             searchRQ.Append("/>");
             if (!string.IsNullOrEmpty(_searchRequest.Request.HotelCity.W2MHC))
             {
