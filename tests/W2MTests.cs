@@ -182,6 +182,8 @@ namespace HotelSources.Tests
             Assert.Equal("Success", booking.Status);
             Assert.Equal("FB-" + traceId, booking.FileBookingId);
             Assert.False(string.IsNullOrEmpty(booking.SupplierRef));
+            // IsSaveBookingLogs is "1": the trace's stored XML is copied under the booking.
+            Assert.True(Audit.IsExist("Bookings/FB-" + traceId + "/Booking/CheckRates_RS_" + traceId, ""));
         }
 
         [Fact]
