@@ -25,7 +25,7 @@ namespace HotelBookingEngine
 
         public static string[] GetHotelId(string supplier, string GTCityId)
         {
-            return Hotels.Select().Where(r => Convert.ToString(r["GTCityId"]) == GTCityId)
+            return Rows("GTCityId", GTCityId).Tables[0].Select()
                 .SelectMany(r => Convert.ToString(r[supplier]).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 .ToArray();
         }
