@@ -909,8 +909,8 @@ namespace HotelSources
                             // The window start is moved earlier by the agent's PrePaymentDeadline
                             // days, but never before today. For example, a rule starting 10 days
                             // out with a 3-day deadline starts 7 days out.
-                            cancelPolicy.Start = ( Convert.ToDateTime(DateFrom).AddDays(-agent.PrePaymentDeadline) > System.DateTime.Now.Date
-                                                        ? Convert.ToDateTime(DateFrom).AddDays(-agent.PrePaymentDeadline)
+                            cancelPolicy.Start = ( DateFromDT.AddDays(-agent.PrePaymentDeadline) > System.DateTime.Now.Date
+                                                        ? DateFromDT.AddDays(-agent.PrePaymentDeadline)
                                                         : System.DateTime.Now.Date);
                             // With no DateTo, the window ends PrePaymentDeadline days before
                             // check-in. Otherwise it ends that many days before DateTo, clamped so

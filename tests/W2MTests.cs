@@ -172,6 +172,11 @@ namespace HotelSources.Tests
             Assert.Equal(new[] { Arrival.AddDays(-16), Arrival.AddDays(-9), Arrival.AddDays(-4) }, penalties.Select(p => p.Start));
             Assert.Equal(new[] { Arrival.AddDays(-10), Arrival.AddDays(-5), Arrival.AddDays(-2) }, penalties.Select(p => p.End));
             Assert.All(penalties, p => Assert.Equal((240.00m, AmountPercentTypeBasisType.FixedValue), (p.AmountPercent.Amount, p.AmountPercent.BasisType)));
+
+            // A rule without DateFrom runs from today to 12 days out (10, less the agent's 2).
+            W2MTests other = new W2MTests();
+            CancelPenaltyType fromToday = other.CheckRates(other.Price("5003|H1003|FB").RoomTypes.Single().RoomTypeCode).CancelPolicies.CancelPenalties.Single();
+            Assert.Equal((DateTime.Today, Arrival.AddDays(-12)), (fromToday.Start, fromToday.End));
         }
 
         [Fact]
