@@ -26,7 +26,7 @@ namespace HotelSources
     {
         public static string _userName = "YOUR_USERNAME";
         public static string _password = "YOUR_PASSWORD";
-        public static string HotelActionURL = "http://xml.w2m.travel/webservice/jp/operations/";
+        public static string HotelActionURL = "https://xml.w2m.travel/webservice/jp/operations/";
         private HotelSearchRQ _searchRequest;
         private string traceid = string.Empty;
         /// <summary>
