@@ -184,11 +184,16 @@ namespace SupplierStub
             XElement rules = E("PolicyRules");
             foreach (XElement cancel in rate.Elements("Cancel"))
             {
-                DateTime from = start.AddDays(-((int?)cancel.Attribute("From") ?? 0)), to = start.AddDays(-(int)cancel.Attribute("To"));
+                DateTime to = start.AddDays(-(int)cancel.Attribute("To"));
                 if (to < DateTime.Today)
                     continue;
+                XElement rule = E("Rule", new XAttribute("DateTo", to.ToString("yyyy-MM-dd")));
                 // A rule without From runs from the booking on, and is sent without DateFrom.
-                XElement rule = E("Rule", cancel.Attribute("From") == null ? null : new XAttribute("DateFrom", (from < DateTime.Today ? DateTime.Today : from).ToString("yyyy-MM-dd")), new XAttribute("DateTo", to.ToString("yyyy-MM-dd")));
+                if (cancel.Attribute("From") != null)
+                {
+                    DateTime from = start.AddDays(-(int)cancel.Attribute("From"));
+                    rule.Add(new XAttribute("DateFrom", (from < DateTime.Today ? DateTime.Today : from).ToString("yyyy-MM-dd")));
+                }
                 if (cancel.Attribute("Fixed") != null)
                     rule.Add(new XAttribute("FixedPrice", Amount((decimal)cancel.Attribute("Fixed") * Rates[currency])));
                 if (cancel.Attribute("Percent") != null)
