@@ -56,9 +56,6 @@ namespace HotelSources
                     // the supplier.
                     if ((String.IsNullOrEmpty(_searchRequest.Request.MealType) && !Audit.IsExist("W2M/Search/RS_" + traceid, "")) || _searchRequest.Request.HotelRef != null)
                     {
-                        string SearchRQ = string.Empty;
-
-                        string searchRS = string.Empty;
                         try
                         {
                             if(pSearchRequest.Request.HotelCity.W2MCode.Contains(","))
@@ -101,8 +98,7 @@ namespace HotelSources
                             }
                             else
                             {
-                            List<string> HCs = new List<string>();
-                                HCs = HotelStaticData.GetHotelId("W2M", _searchRequest.Request.HotelCity.GTCityId).ToList<string>();
+                            List<string> HCs = HotelStaticData.GetHotelId("W2M", _searchRequest.Request.HotelCity.GTCityId).ToList<string>();
                             _searchRequest.Request.HotelCity.W2MHC = string.Join(",", HCs);
                             List<Task> taskList = new List<Task>();
                             List<string> hotelList = new List<string>();
@@ -390,7 +386,6 @@ namespace HotelSources
                 foreach (string pSearchRS in LstSearchRS)
                 {
                     XmlDocument xmlDoc = new XmlDocument { XmlResolver = null };
-                    string pSearchRSClean = pSearchRS;
                     if (this._searchRequest.dsHotelData == null)
                     {
                         HotelStaticData hsd = new HotelStaticData
@@ -452,7 +447,6 @@ namespace HotelSources
                     {
                         if (_searchRequest.GeneralInfo.RequestedCurrency != "EUR" && _searchRequest.GeneralInfo.RequestedCurrency != "GBP" && _searchRequest.GeneralInfo.RequestedCurrency != "USD")
                             this.ConversionRate = _searchRequest.CurrencyConversion.Where(x => x.FromCurrency == "GBP").FirstOrDefault().CurrentConversionFactor;//supplier currency convsersion rate
-                        List<string> NotAvilableHotelCodes = new List<string>();
                         SupplierCount = SupplierCount + xmlDoc.GetElementsByTagName("HotelResult").Count;
 
                         foreach (XmlNode HotelResult in xmlDoc.GetElementsByTagName("HotelResult"))
@@ -609,30 +603,22 @@ namespace HotelSources
                     meal = !String.IsNullOrEmpty(hotelId.Split('|')[2]) ? hotelId.Split('|')[2] : "";
                 }
                 RoomStayCandidatesType[] Rooms = _searchRequest.Request.Rooms;
-                string BoardBasis = string.Empty;
-                string RoomType = string.Empty;
-                string CancellationPolicies = string.Empty;
                 HotelRoomRS hotelroomsdetails = new HotelRoomRS();
-                List<RoomsType> hotelrooms = new List<RoomsType>();
                 List<RoomsType> roomtypes = null;
-                List<RoomsType> hotelRooms1 = new List<RoomsType>();
                 BasicAmenity roomamenities = new BasicAmenity();
                 string OtherFacilities = string.Empty;
 
                 XmlDocument validateDoc = new XmlDocument { XmlResolver = null };
                 validateDoc.LoadXml(pPriceRS);
-                Image hotelImages = new Image();
 
                 hotelroomsdetails.EchoToken = _searchRequest.EchoToken;
                 hotelroomsdetails.TransactionIdentifier = this.traceid;
                 hotelroomsdetails.TimeStamp = System.DateTime.Now;
                 hotelroomsdetails.SourceId = 15;
-                Request RoomRequest = _searchRequest.Request;
                 RoomsType hotelroomdetails = new RoomsType();
                 List<string> hotelRooms = new List<string>();
 
                 XmlNode node = validateDoc.SelectSingleNode("HotelAvailResponse/AvailabilityRS/Results");
-                string strCurrencyCode = string.Empty;
                 if (node != null)
                 {
                     if (_searchRequest.GeneralInfo.RequestedCurrency != "EUR" && _searchRequest.GeneralInfo.RequestedCurrency != "GBP" && _searchRequest.GeneralInfo.RequestedCurrency != "USD")
@@ -1457,7 +1443,6 @@ namespace HotelSources
                             doc.LoadXml(pSearchRS);
                             XmlNode nodeChild = doc.SelectSingleNode("CancelBookingResponse/BookingRS/Warnings");
                             HotelCancelRQRS cancel = new HotelCancelRQRS();
-                            XmlNode node = doc.SelectSingleNode("response");
 
                             cancel.TraceId = CancelRequest.TraceId;
 
@@ -1663,9 +1648,7 @@ namespace HotelSources
         /// </summary>
         private string GetInfo(string total, string currency)
         {
-            string strsupplierdeadline = string.Empty;
-            strsupplierdeadline = total + '|' + currency + '|' + "supplierdeadline";
-            return HotelBookingEngine.EncryptDecryptData.Encode(strsupplierdeadline);
+            return HotelBookingEngine.EncryptDecryptData.Encode(total + '|' + currency + '|' + "supplierdeadline");
         }
         private string MaskCredentials(string xml)
         {

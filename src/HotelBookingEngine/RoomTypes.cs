@@ -37,10 +37,6 @@ namespace HotelBookingEngine
     {
     }
 
-    public class Image
-    {
-    }
-
     public class CancelPenaltiesType
     {
         public CancelPenaltyType[] CancelPenalties { get; set; }
