@@ -229,7 +229,7 @@ namespace HotelSources
                 try
                 {
 
-                    _searchRequest.Request.HotelCity.W2MHC = HotelId.Split('|')[1].ToString();
+                    _searchRequest.Request.HotelCity.W2MHC = HotelId.Split('|')[1];
                     pSearchRQ = GetSearchRQ();
                     Audit.SaveXml("W2M/Rooms/RQ_" + traceid, MaskCredentials(pSearchRQ), "");
 
@@ -308,7 +308,7 @@ namespace HotelSources
                             searchRQ.Append("<Pax IdPax=\"" + count.ToString() + "\">");
                             // Ages come from the comma list in Age, one per guest by position. The
                             // list needs at least Count entries.
-                            searchRQ.Append("<Age>" + EscapeXml(guests.Age.Split(',')[j].ToString()) + "</Age>");
+                            searchRQ.Append("<Age>" + EscapeXml(guests.Age.Split(',')[j]) + "</Age>");
                             searchRQ.Append("</Pax>");
                             count++;
                         }
@@ -465,7 +465,7 @@ namespace HotelSources
                                 continue;
                             // The active meal filter is carried as an extra "|meal" segment so
                             // GetRoomRS can apply it later.
-                            hoteldetails.BasicPropertyInfo.HotelCode += !String.IsNullOrEmpty(_searchRequest.Request.MealType) ? "|" + _searchRequest.Request.MealType.ToString() : "";
+                            hoteldetails.BasicPropertyInfo.HotelCode += !String.IsNullOrEmpty(_searchRequest.Request.MealType) ? "|" + _searchRequest.Request.MealType : "";
                             node = HotelResult.SelectSingleNode("HotelInfo/Name");
                             if (node != null && string.IsNullOrEmpty(hoteldetails.BasicPropertyInfo.HotelName))
                                 hoteldetails.BasicPropertyInfo.HotelName = node.InnerText;
@@ -498,7 +498,7 @@ namespace HotelSources
 
                             node = HotelResult.SelectSingleNode("HotelInfo/Images/Image");
                             if (string.IsNullOrEmpty(hoteldetails.BasicPropertyInfo.HotelPictures) && node != null)
-                                hoteldetails.BasicPropertyInfo.HotelPictures = Convert.ToString(node.InnerText);
+                                hoteldetails.BasicPropertyInfo.HotelPictures = node.InnerText;
 
                             node = HotelResult.SelectSingleNode("HotelInfo/Description");
                             if (string.IsNullOrEmpty(hoteldetails.BasicPropertyInfo.HotelDescription) && node != null)
@@ -693,7 +693,7 @@ namespace HotelSources
                                 //Board Basis Start
                                 for (int j = 0; j < _searchRequest.Request.Rooms.Length; j++)
                                 {
-                                    arr.Add((HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.ToString().Replace("and", "&").Split('(')[0].Trim()) == "Breakfast" ? "Bed & Breakfast" : HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.ToString().Replace("and", "&").Split('(')[0].Trim())).ToString().Replace("AND", "&"));
+                                    arr.Add((HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.Replace("and", "&").Split('(')[0].Trim()) == "Breakfast" ? "Bed & Breakfast" : HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.Replace("and", "&").Split('(')[0].Trim())).Replace("AND", "&"));
                                 }
                                 if (arr.All(x => x.Contains(roomData.SelectSingleNode("Board").InnerText)))
                                     hotelroomdetails.FilterMealType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.ToUpper());
@@ -706,11 +706,11 @@ namespace HotelSources
                                 // Layout RatePlanCode|hotel|SourceId|info. CheckRatesRQ and
                                 // GetBookingRQ read the rate plan from the first segment and the
                                 // hotel from the third-from-last, so the order must be kept.
-                                hotelroomdetails.RoomTypeCode = roomData.Attributes["RatePlanCode"].Value + "|" + hotelroomsdetails.HotelCode.ToString().Split('|')[1] + "|" + hotelroomsdetails.SourceId.ToString() + "|" + GetInfo(roomData.SelectSingleNode("Prices/Price/TotalFixAmounts/@Nett").Value.ToString(), roomData.SelectSingleNode("Prices/Price/@Currency").Value);
+                                hotelroomdetails.RoomTypeCode = roomData.Attributes["RatePlanCode"].Value + "|" + hotelroomsdetails.HotelCode.Split('|')[1] + "|" + hotelroomsdetails.SourceId.ToString() + "|" + GetInfo(roomData.SelectSingleNode("Prices/Price/TotalFixAmounts/@Nett").Value, roomData.SelectSingleNode("Prices/Price/@Currency").Value);
 
                                 if (!string.IsNullOrEmpty(meal))
                                 {
-                                    List<string> RoomBoardBasis = arr.Where(o => meal.ToString().ToUpper().Split(',').Contains(HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(o.ToUpper()))).ToList();
+                                    List<string> RoomBoardBasis = arr.Where(o => meal.ToUpper().Split(',').Contains(HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(o.ToUpper()))).ToList();
                                     // With a meal filter, an option is kept only when every
                                     // requested room's board maps into the filter.
                                     if (Rooms.Count() == RoomBoardBasis.Count())
@@ -870,8 +870,8 @@ namespace HotelSources
                             else if (policy.Attributes["Nights"] != null && !string.IsNullOrEmpty(policy.Attributes["Nights"].Value) && Convert.ToInt32(policy.Attributes["Nights"].Value) > 0)
                             {
                                 cancelPolicyTemp.AmountPercent.BasisType = AmountPercentTypeBasisType.NightsFromCost;
-                                cancelPolicyTemp.AmountPercent.NmbrOfNights = (int)Convert.ToInt16(policy.Attributes["Nights"].Value.Trim());
-                                cancelAmount.Amount = (Decimal)(Convert.ToInt16(policy.Attributes["Nights"].Value.Trim()));
+                                cancelPolicyTemp.AmountPercent.NmbrOfNights = Convert.ToInt16(policy.Attributes["Nights"].Value.Trim());
+                                cancelAmount.Amount = Convert.ToInt16(policy.Attributes["Nights"].Value.Trim());
                                 // This overwrites the night count just assigned. The amount ends
                                 // up as the converted total rounded to whole units, while the
                                 // number of nights is kept only in NmbrOfNights.
