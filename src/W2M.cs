@@ -658,7 +658,7 @@ namespace HotelSources
                             {
                                 if (roomData.Attributes["Status"].Value != "OK")
                                     continue;
-                                List<string> arr = new List<string>();
+                                List<string> roomBoards = new List<string>();
 
                                 hotelroomdetails = new RoomsType();
                                 hotelRooms = new List<string>();
@@ -693,11 +693,11 @@ namespace HotelSources
                                 //Board Basis Start
                                 for (int j = 0; j < _searchRequest.Request.Rooms.Length; j++)
                                 {
-                                    arr.Add((HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.Replace("and", "&").Split('(')[0].Trim()) == "Breakfast" ? "Bed & Breakfast" : HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.Replace("and", "&").Split('(')[0].Trim())).Replace("AND", "&"));
+                                    roomBoards.Add((HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.Replace("and", "&").Split('(')[0].Trim()) == "Breakfast" ? "Bed & Breakfast" : HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.Replace("and", "&").Split('(')[0].Trim())).Replace("AND", "&"));
                                 }
-                                if (arr.All(x => x.Contains(roomData.SelectSingleNode("Board").InnerText)))
+                                if (roomBoards.All(x => x.Contains(roomData.SelectSingleNode("Board").InnerText)))
                                     hotelroomdetails.FilterMealType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomData.SelectSingleNode("Board").InnerText.ToUpper());
-                                hotelroomdetails.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(arr);
+                                hotelroomdetails.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(roomBoards);
                                 hotelroomdetails.TotalPrice = Math.Round(Convert.ToDecimal(roomData.SelectSingleNode("Prices/Price/TotalFixAmounts/@Nett").Value) * ConversionRate, 2);
                                 hotelroomdetails.RoomAmenities = roomamenities;
                                 hotelroomdetails.OtherFacilities = OtherFacilities;
@@ -710,7 +710,7 @@ namespace HotelSources
 
                                 if (!string.IsNullOrEmpty(meal))
                                 {
-                                    List<string> RoomBoardBasis = arr.Where(o => meal.ToUpper().Split(',').Contains(HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(o.ToUpper()))).ToList();
+                                    List<string> RoomBoardBasis = roomBoards.Where(o => meal.ToUpper().Split(',').Contains(HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(o.ToUpper()))).ToList();
                                     // With a meal filter, an option is kept only when every
                                     // requested room's board maps into the filter.
                                     if (Rooms.Count() == RoomBoardBasis.Count())
@@ -1050,7 +1050,7 @@ namespace HotelSources
         {
             string strResponse = string.Empty;
 
-            XmlDocument validateNode;
+            XmlDocument validateDoc;
             try
             {
                 if (CheckRatesRequest.GeneralInfo.RequestedCurrency != "EUR" && CheckRatesRequest.GeneralInfo.RequestedCurrency != "GBP" && CheckRatesRequest.GeneralInfo.RequestedCurrency != "USD")
@@ -1058,13 +1058,13 @@ namespace HotelSources
 
                 CheckRatesRS response = new CheckRatesRS();
 
-                validateNode = new XmlDocument { XmlResolver = null };
-                validateNode.LoadXml(PreBookingRS);
+                validateDoc = new XmlDocument { XmlResolver = null };
+                validateDoc.LoadXml(PreBookingRS);
                 response.TraceId = traceid;
                 // Status stays "Fail" unless the BookingRulesRS node is present and parsing
                 // reaches the end of its block.
                 response.Status = "Fail";
-                XmlNode node = validateNode.SelectSingleNode("HotelBookingRulesResponse/BookingRulesRS");
+                XmlNode node = validateDoc.SelectSingleNode("HotelBookingRulesResponse/BookingRulesRS");
                 if (node != null)
                 {
                     try
@@ -1097,8 +1097,8 @@ namespace HotelSources
                                     // Reads the room list saved by Price for this traceid. The
                                     // RoomTypeCode in the request must equal one of its codes for
                                     // the update to apply.
-                                    string xmlPath = Audit.FetchHotelXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.W2M.ToString(), "");
-                                    HotelRoomRS hotelroomdetails = Common.Deserialize<HotelRoomRS>(xmlPath);
+                                    string roomsXml = Audit.FetchHotelXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.W2M.ToString(), "");
+                                    HotelRoomRS hotelroomdetails = Common.Deserialize<HotelRoomRS>(roomsXml);
                                     for (int i = 0; i <= hotelroomdetails.RoomTypes.Count() - 1; i++)
                                     {
                                         if (CheckRatesRequest.Accommodation.RoomTypeCode == hotelroomdetails.RoomTypes[i].RoomTypeCode)
@@ -1410,7 +1410,7 @@ namespace HotelSources
         /// </summary>
         public string CancelBookingRQRS(HotelCancelRQRS CancelRequest)
         {
-            string pSearchRS = string.Empty;
+            string cancelRS = string.Empty;
 
             this.traceid = CancelRequest.TraceId;
             string strResponse = string.Empty;
@@ -1430,17 +1430,17 @@ namespace HotelSources
                     cancelRQ.Append("</soapenv:Envelope>");
                     Audit.SaveXml("W2M/Cancel/RQ_" + traceid, MaskCredentials(cancelRQ.ToString()), "");
 
-                    if (GetSupplierRS(cancelRQ.ToString(), "booktransactions.asmx", ref pSearchRS))
+                    if (GetSupplierRS(cancelRQ.ToString(), "booktransactions.asmx", ref cancelRS))
                     {
                         try
                         {
-                            Audit.SaveXml("W2M/Cancel/RS_" + traceid, pSearchRS, "");
+                            Audit.SaveXml("W2M/Cancel/RS_" + traceid, cancelRS, "");
 
 
                             if(Convert.ToString(ConfigurationManager.AppSettings["IsSaveBookingLogs"]) == "1")
                             Audit.CopyLogsByTraceId(traceid, CancelRequest.FileBookingId, "W2M");
                             XmlDocument doc = new XmlDocument { XmlResolver = null };
-                            doc.LoadXml(pSearchRS);
+                            doc.LoadXml(cancelRS);
                             XmlNode nodeChild = doc.SelectSingleNode("CancelBookingResponse/BookingRS/Warnings");
                             HotelCancelRQRS cancel = new HotelCancelRQRS();
 
@@ -1475,7 +1475,7 @@ namespace HotelSources
         }
         #endregion
         #region http Methods
-        private bool GetSupplierRS(string pRequest, string pURL, ref string pSearchRS)
+        private bool GetSupplierRS(string pRequest, string pURL, ref string pResponse)
         {
             try
             {
@@ -1500,11 +1500,11 @@ namespace HotelSources
                     // later XPath queries can then use plain element names without a namespace
                     // manager. This only matches the exact prolog and envelope text shown, and a
                     // differently formatted envelope would be left in place.
-                    pSearchRS = sr.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body>", "").Replace("xmlns=\"http://www.juniper.es/webservice/2007/\"", "").Replace("</soap:Body></soap:Envelope>","");
+                    pResponse = sr.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body>", "").Replace("xmlns=\"http://www.juniper.es/webservice/2007/\"", "").Replace("</soap:Body></soap:Envelope>","");
                     // Supplier errors arrive as a normal HTTP response. They are detected by
                     // content, and false is returned while the body is still passed back through
-                    // pSearchRS for auditing.
-                    if (pSearchRS.Contains("<Errors><Error") || pSearchRS.Contains("Application system exception."))
+                    // pResponse for auditing.
+                    if (pResponse.Contains("<Errors><Error") || pResponse.Contains("Application system exception."))
                         return false;
                 }
             }
@@ -1512,7 +1512,7 @@ namespace HotelSources
             {
                 // On transport failure the output becomes a serialized error rather than the
                 // supplier body.
-                pSearchRS = Audit.SerializeError(ex.Message, traceid);
+                pResponse = Audit.SerializeError(ex.Message, traceid);
                 return false;
             }
             return true;
