@@ -1609,7 +1609,7 @@ namespace HotelSources
         }
 
         #endregion
-        #region DesplayName
+        #region DisplayName
 
         private string GetDescriptionType(string Type)
         {
